@@ -109,7 +109,7 @@ Log started at {0}", DateTime.Now.ToString());
 
                 // The launcher does not wait; it exits right after the copied uninstaller starts,
                 // so no process keeps running from the installed folder.
-                Process p = Process.Start(DestFile, cmdline);
+                Process p = Process.Start(DestFile, new[] { cmdline });
                 WriteLog(@"Process started. Process is {0}", p.ToString());
 
             }

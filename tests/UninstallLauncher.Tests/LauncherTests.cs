@@ -50,13 +50,13 @@ namespace Installer.InstallTools.Tests
             Directory.CreateDirectory(Path.Combine(installed, "data"));
             File.WriteAllText(Path.Combine(installed, "data", "product.txt"), "product");
 
-            var log = Run("MyProduct", "extra");
+            var log = Run("My Product", "extra");
 
             var copy = Assert.Single(Directory.GetDirectories(temp));
             Assert.True(Guid.TryParse(Path.GetFileName(copy), out _));
             Assert.Equal("product", File.ReadAllText(Path.Combine(copy, "data", "product.txt")));
             for (int i = 0; i < 50 && !File.Exists(StandInLog); i++) Thread.Sleep(100);
-            Assert.Equal(copy + " MyProduct\n", File.ReadAllText(StandInLog));
+            Assert.Equal(copy + " (1) My Product\n", File.ReadAllText(StandInLog));
             Assert.Contains("Process started.", log);
         }
 
